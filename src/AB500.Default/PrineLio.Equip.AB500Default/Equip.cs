@@ -21,7 +21,7 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Default
             IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(rawsize * lst.Length);
             for (int i = 0; i < lst.Length; i++)
             {
-                System.Runtime.InteropServices.Marshal.StructureToPtr(lst[i], (IntPtr)(int)buffer + i * rawsize, true);
+                System.Runtime.InteropServices.Marshal.StructureToPtr(lst[i], buffer + i * rawsize, true);
             }
             return buffer;
         }
@@ -31,7 +31,7 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Default
             int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
             for (int i = 0; i < lst.Length; i++)
             {
-                T struct1 = (T)System.Runtime.InteropServices.Marshal.PtrToStructure((IntPtr)((int)p + i * size), typeof(T));
+                T struct1 = (T)System.Runtime.InteropServices.Marshal.PtrToStructure(p + i * size, typeof(T));
                 lst[i] = struct1;
             }
             return lst;
