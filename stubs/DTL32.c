@@ -3,6 +3,7 @@
  * One driver; each target (the text after READ or MODIFY in a definition) is one PLC,
  * whose data files hold FILE_WORDS words each. The words outlive DTL_UNINIT: they are the PLC's memory.
  * Built by gcc into DTL32.dll.so, the name .NET looks for on Linux for "DTL32.dll".
+ * Set DTL32_NO_DRIVER to stand for an RSLinx with no driver configured yet.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -88,6 +89,8 @@ int DTL_DRIVER_LIST(DtlDriver *list, uint32_t *count, int timeout)
     (void)timeout;
     if (!initialised)
         return E_NOT_INIT;
+    if (getenv("DTL32_NO_DRIVER"))
+        return E_NO_DRIVER;
     memset(list, 0, sizeof *list);
     list->wLength = sizeof *list;
     strcpy(list->szDriverName, DRIVER_NAME);
@@ -101,7 +104,7 @@ int DTL_DRIVER_OPEN(uint32_t id, const char *name, int timeout)
     (void)timeout;
     if (!initialised)
         return E_NOT_INIT;
-    if (id != 0 || strcmp(name, DRIVER_NAME) != 0)
+    if (id != 0 || getenv("DTL32_NO_DRIVER") || strcmp(name, DRIVER_NAME) != 0)
         return E_NO_DRIVER;
     if (driver_open)
         return E_OPEN_ALREADY;

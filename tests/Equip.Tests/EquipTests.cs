@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Xunit;
 using Zenrolor.Equips;
 using Zenrolor.Equips.Connection.Net;
@@ -12,6 +13,12 @@ namespace Equip.Tests
 {
     public class EquipTests
     {
+        // the stand-in reads DTL32_NO_DRIVER from the native environment
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
+        [DllImport("libc")]
+        private static extern int unsetenv(string name);
+
         private static BaseEquip Create(string provider, string ip = "127.0.0.1")
         {
             BaseEquip equip;
@@ -38,9 +45,9 @@ namespace Equip.Tests
         [InlineData("AB5000.Net")]
         public void WritesReadBackAndReopens(string provider)
         {
-            // 150 words cross the 100-word chunks of AB500.Default and AB5000.Net
+            // 150 words cross the 100-word chunks of AB500.Default and AB5000.Net; the first 75 are negative
             BaseEquip equip = Create(provider);
-            object[] words = Words(150, 1000);
+            object[] words = Words(150, -75);
             Assert.True(equip.Open());
             Assert.True(equip.Write(7, 10, words));
             object[] read;
@@ -52,12 +59,24 @@ namespace Equip.Tests
 
         [Theory]
         [InlineData("AB500.Default", "AB500.DriverName.bin")]
+        [InlineData("AB500.Net", "AB500.DriverName.bin")]
         [InlineData("AB5000.Default", "AB5000.DriverName.bin")]
+        [InlineData("AB5000.Net", "AB5000.DriverName.bin")]
         public void OpenSavesTheListedDriverAndRefusesAnUnlistedOne(string provider, string file)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", file);
             File.Delete(path);
             BaseEquip equip = Create(provider);
+            // a failed driver list saves nothing, so the next Open lists again
+            setenv("DTL32_NO_DRIVER", "1", 1);
+            try
+            {
+                Assert.False(equip.Open());
+            }
+            finally
+            {
+                unsetenv("DTL32_NO_DRIVER");
+            }
             Assert.True(equip.Open());
             Assert.StartsWith("AB_ETH-1", File.ReadAllText(path));
 

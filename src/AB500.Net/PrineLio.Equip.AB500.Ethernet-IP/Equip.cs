@@ -122,7 +122,8 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Net
                         szDriverName = new string(drvList[driverId].szDriverName);
                         LoggingService.Info("szDriverName=" + szDriverName);
 
-                        saveDriveName(szDriverName);
+                        if (result == 0 && count > 0)
+                            saveDriveName(szDriverName);
                         Marshal.FreeHGlobal(p);
                         LoggingService.Info("FreeHGlobal");
 
@@ -199,8 +200,8 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Net
                 for (int i = 0; i < len; i++)
                 {
                     int tmp = buf[i];
-                    if (tmp > 65535)
-                        tmp = 65535 - tmp;
+                    if (tmp > 32767)
+                        tmp = tmp - 65536;
                     buff[i] = tmp;
                 }
                 LoggingService.Info("Read True");
@@ -223,6 +224,8 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Net
             {
                 if (ushort.TryParse(obj.ToString(), out val))
                     return val;
+                if (short.TryParse(obj.ToString(), out short signedValue))
+                    return (ushort)signedValue;
             }
 
             return defaultValue;

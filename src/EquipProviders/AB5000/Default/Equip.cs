@@ -122,7 +122,8 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                                     //获取到驱动名称
                                     szDriverName = new string(dives[drivers].szDriverName);
                                     LoggingService.Info("szDriverName=" + szDriverName);
-                                    saveDriveName(szDriverName);
+                                    if (ret == 0 && driverCount > 0)
+                                        saveDriveName(szDriverName);
 
                                     Marshal.FreeHGlobal(ptSrc);
                                     LoggingService.Info("FreeHGlobal");
@@ -196,7 +197,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                     for (int n = 0; n < len; n++)
                     {
                         int value = buffer[n];
-                        if (value > 65535) value = 65535 - value;
+                        if (value > 32767) value = value - 65536;
                         buff[n] = value;
                     }
 
@@ -218,6 +219,10 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                 if (ushort.TryParse(obj.ToString(), out d))
                 {
                     return d;
+                }
+                if (short.TryParse(obj.ToString(), out short signedValue))
+                {
+                    return (ushort)signedValue;
                 }
             }
             return defaultValue;

@@ -92,6 +92,10 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                 {
                     return d;
                 }
+                if (short.TryParse(obj.ToString(), out short signedValue))
+                {
+                    return (ushort)signedValue;
+                }
             }
             return defaultValue;
         }
@@ -159,7 +163,8 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
 
                                     //获取到驱动名称
                                     szDriverName = new string(dives[drivers].szDriverName);
-                                    saveDriveName(szDriverName);
+                                    if (ret == 0 && driverCount > 0)
+                                        saveDriveName(szDriverName);
 
                                     Marshal.FreeHGlobal(ptSrc);
 
@@ -291,7 +296,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                     for (int n = 0; n < len; n++)
                     {
                         int value = buffer[n];
-                        if (value > 65535) value = 65535 - value;
+                        if (value > 32767) value = value - 65536;
                         buff[n] = value;
                     }
 
