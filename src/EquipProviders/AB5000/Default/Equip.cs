@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Threading;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -282,8 +280,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
 
         public override void Close()
         {
-            bool isLocked = false; Monitor.Enter(this, ref isLocked);
-            try
+            lock (this)
             {
                 try
                 {
@@ -293,13 +290,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                 }
                 catch
                 {
-                    ;
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(this);
             }
         }
     }

@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Threading;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -425,8 +423,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
 
         public override void Close()
         {
-            bool isLocked = false; Monitor.Enter(this, ref isLocked);
-            try
+            lock (this)
             {
                 try
                 {
@@ -436,13 +433,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                 }
                 catch
                 {
-                    ;
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(this);
             }
         }
     }
