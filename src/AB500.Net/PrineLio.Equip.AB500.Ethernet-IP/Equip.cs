@@ -16,23 +16,22 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Net
     {
         private IntPtr structToIntPtr<T>(T[] lst)
         {
-            int rawsize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
-            int PtrSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(IntPtr));
+            int rawsize = Marshal.SizeOf(typeof(T));
 
-            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(rawsize * lst.Length);
+            IntPtr buffer = Marshal.AllocHGlobal(rawsize * lst.Length);
             for (int i = 0; i < lst.Length; i++)
             {
-                System.Runtime.InteropServices.Marshal.StructureToPtr(lst[i], buffer + i * rawsize, true);
+                Marshal.StructureToPtr(lst[i], buffer + i * rawsize, true);
             }
             return buffer;
         }
 
         private T[] IntPtrTostruct<T>(IntPtr p, T[] lst)
         {
-            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
+            int size = Marshal.SizeOf(typeof(T));
             for (int i = 0; i < lst.Length; i++)
             {
-                T struct1 = (T)System.Runtime.InteropServices.Marshal.PtrToStructure(p + i * size, typeof(T));
+                T struct1 = (T)Marshal.PtrToStructure(p + i * size, typeof(T));
                 lst[i] = struct1;
             }
             return lst;
@@ -44,7 +43,7 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Net
         /// <returns></returns>
         private string getDriveNameFileFullName()
         {
-            return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "AB500.DriverName.bin");
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "AB500.DriverName.bin");
         }
         /// <summary>
         /// 保存驱动名
@@ -93,10 +92,8 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Net
                 this.State = false;
                 //初始化 DTL32.
                 LoggingService.Info("DTL_INIT");
-                int tableSize = 2048;
-                int result = 0;
-
-                result = DTL32.DTL_INIT((uint)tableSize);
+                uint tableSize = 2048;
+                int result = DTL32.DTL_INIT(tableSize);
                 LoggingService.Info("DTL_INIT Result=" + result.ToString());
                 if (result == 0 || result == 39)
                 {
@@ -178,7 +175,7 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Net
 
                 ushort[] buf = new ushort[len];
 
-                string commandStr = "$N" + block.ToString() + ":" + start.ToString() + "," + len.ToString() + ",WORD,READ,AB:NAME," + this.getIP() + ",SLC500,0";
+                string commandStr = "$N" + block + ":" + start.ToString() + "," + len.ToString() + ",WORD,READ,AB:NAME," + this.getIP() + ",SLC500,0";
 
                 LoggingService.Info("DTL_C_DEFINE=" + commandStr);
                 uint id = 0;

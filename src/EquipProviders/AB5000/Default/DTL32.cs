@@ -1,4 +1,6 @@
-using System;using System.Runtime.InteropServices;using System.Text;
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Security;
 using System.Security.Permissions;
 namespace Zenrolor.Equip.AllenBradley.AB5000.Default

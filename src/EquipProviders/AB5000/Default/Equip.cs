@@ -91,7 +91,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
 
                     LoggingService.Info("DTL_INIT");
                     int ret = 0;
-                    uint drivers = (uint)0;
+                    uint drivers = 0;
                     ret = DTL32.DTL_INIT(2048);
                     LoggingService.Info("DTL_INIT Result=" + ret);
                     switch (ret)
@@ -99,7 +99,6 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                         case 0:
                         case 39:
                             {
-                                #region
                                 string szDriverName = getDriveName();
 
                                 if (String.IsNullOrWhiteSpace(szDriverName))
@@ -108,8 +107,6 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                                     uint driverCount = 0;
                                     DTL32.DtlDriver[] dives = new DTL32.DtlDriver[16];
                                     IntPtr ptSrc = structToIntPtr<DTL32.DtlDriver>(dives);
-
-                                    #region
 
                                     LoggingService.Info("DTL_DRIVER_LIST");
                                     ret = DTL32.DTL_DRIVER_LIST(ptSrc, ref driverCount, 1000);
@@ -131,8 +128,6 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                                         State = false;
                                         return State;
                                     }
-
-                                    #endregion
                                 }
 
                                 ret = DTL32.DTL_DRIVER_OPEN(drivers, szDriverName, 5000);
@@ -143,7 +138,6 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                                 }
 
                                 return State;
-                                #endregion
                             }
                         default:
                             State = false;
@@ -172,10 +166,10 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                     int state = 0;
                     ushort[] buffer = new ushort[len];
 
-                    String name = string.Concat("$N", block.ToString(), ":", start.ToString(), ",", len.ToString(), ",WORD,READ,AB:LOCAL,1,PLC5,0");
+                    String name = string.Concat("$N", block, ":", start.ToString(), ",", len.ToString(), ",WORD,READ,AB:LOCAL,1,PLC5,0");
                     LoggingService.Info("DTL_C_DEFINE=" + name);
 
-                    uint drivers = (uint)0;
+                    uint drivers = 0;
                     int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
                     LoggingService.Info("DTL_C_DEFINE Result=" + ret);
                     if (ret != 0)
@@ -254,7 +248,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
 
                     String name = string.Concat("$N", block.ToString(), ":", start.ToString(), ",", buff.Length.ToString(), ",WORD,MODIFY,AB:LOCAL,1,PLC5,0");
 
-                    uint drivers = (uint)0;
+                    uint drivers = 0;
                     int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
                     if (ret != 0)
                     {

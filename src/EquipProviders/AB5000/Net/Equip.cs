@@ -131,7 +131,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
 
                     State = false;
                     int ret = 0;
-                    uint drivers = (uint)0;
+                    uint drivers = 0;
                     try
                     {
                         ret = DTL32.DTL_INIT(2048);
@@ -145,12 +145,9 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                         case 0:
                         case 39:
                             {
-                                #region
                                 string szDriverName = getDriveName();
                                 if (String.IsNullOrWhiteSpace(szDriverName))
                                 { 
-                                    #region
-
                                     uint driverCount = 0;
                                     DTL32.DtlDriver[] dives = new DTL32.DtlDriver[16];
                                     IntPtr ptSrc = structToIntPtr<DTL32.DtlDriver>(dives);
@@ -171,8 +168,6 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                                         State = false;
                                         return State;
                                     }
-
-                                    #endregion
                                 }
 
                                 ret = DTL32.DTL_DRIVER_OPEN(drivers, szDriverName, 5000);
@@ -181,7 +176,6 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                                     State = true;
                                 }
                                 return State;
-                                #endregion
                             }
                         default:
                             State = false;
@@ -247,7 +241,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                     catch (Exception)
                     {
                         State = false;
-                        return false;;
+                        return false;
                     }
                 }
                 finally
@@ -271,12 +265,12 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
 
                     int state = 0;
                     //"PLC-5"， "SLC-500（还有501，503，504，505，5/02）", "MicroLogix系列"， "CV系列"， "DTL_1485"
-                    String name = string.Concat("$N", block.ToString(), ":", start.ToString(), ",",
+                    String name = string.Concat("$N", block, ":", start.ToString(), ",",
                         len.ToString(), ",WORD,READ,AB:CIP,16.", getIP(), ".1.0,PLC5,0");
 
                     ushort[] buffer = new ushort[len];
 
-                    uint drivers = (uint)0;
+                    uint drivers = 0;
                     int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
                     if (ret != 0)
                     {
@@ -326,7 +320,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                             object[] lst = new object[maxLen];
                             for (int i = n * maxLen; i < (n + 1) * maxLen; i++)
                             {
-                                lst[i - n * maxLen] = (buff[i]);
+                                lst[i - n * maxLen] = buff[i];
                             }
                             ret = WriteMax100(block, start + n * maxLen, lst);
                             if (!ret)
@@ -339,7 +333,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                             object[] lst = new object[moreLen];
                             for (int i = groupLen * maxLen; i < groupLen * maxLen + moreLen; i++)
                             {
-                                lst[i - groupLen * maxLen] = (buff[i]);
+                                lst[i - groupLen * maxLen] = buff[i];
                             }
                             ret = WriteMax100(block, start + groupLen * maxLen, lst);
                         }
@@ -388,7 +382,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                         String name = string.Concat("$N", block.ToString(), ":", start.ToString(), ",",
                             buff.Length.ToString(), ",WORD,MODIFY,AB:CIP,16.", getIP(), ".1.0,PLC5,0");
 
-                        uint drivers = (uint)0;
+                        uint drivers = 0;
                         int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
                         if (ret != 0)
                         {
