@@ -40,18 +40,18 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Default
         /// 得到中转文件的全名
         /// </summary>
         /// <returns></returns>
-        private string getDriveNameFileFullName()
+        private string getDriverNameFileFullName()
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "AB500.DriverName.bin");
         }
         /// <summary>
         /// 保存驱动名
         /// </summary>
-        private void saveDriveName(string name)
+        private void saveDriverName(string name)
         {
             if (String.IsNullOrWhiteSpace(name))
                 return;
-            string path = getDriveNameFileFullName();
+            string path = getDriverNameFileFullName();
             FileInfo file = new FileInfo(path);
             if (!file.Directory.Exists)
                 file.Directory.Create();
@@ -64,9 +64,9 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Default
             sw.WriteLine(name);
             sw.Close();
         }
-        private string getDriveName()
+        private string getDriverName()
         {
-            string path = getDriveNameFileFullName();
+            string path = getDriverNameFileFullName();
             FileInfo file = new FileInfo(path);
             if (!file.Directory.Exists)
                 file.Directory.Create();
@@ -98,7 +98,7 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Default
                     LoggingService.Info("DTL_INIT Result=" + result.ToString());
                     if (result == 0 || result == 39)
                     {
-                        string szDriverName = getDriveName();
+                        string szDriverName = getDriverName();
 
                         uint driverId = 0;
 
@@ -120,7 +120,7 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Default
                             LoggingService.Info("szDriverName=" + szDriverName);
 
                             if (result == 0 && count > 0)
-                                saveDriveName(szDriverName);
+                                saveDriverName(szDriverName);
                             Marshal.FreeHGlobal(p);
                             LoggingService.Info("FreeHGlobal");
 
@@ -308,10 +308,10 @@ namespace Zenrolor.Equip.AllenBradley.AB500.Default
                         return false;
                     }
 
-                    int lenMax = buff.Length;
+                    int len = buff.Length;
 
-                    int count = lenMax / 100;
-                    int last = lenMax % 100;
+                    int count = len / 100;
+                    int last = len % 100;
                     bool s = true;
                     for (int i = 0; i < count; i++)
                     {

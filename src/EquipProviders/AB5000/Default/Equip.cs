@@ -36,18 +36,18 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
             return lst;
         }
 
-        private string getDriveNameFileFullName()
+        private string getDriverNameFileFullName()
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "AB5000.DriverName.bin");
         }
 
-        private void saveDriveName(string name)
+        private void saveDriverName(string name)
         {
             if (String.IsNullOrWhiteSpace(name))
             {
                 return;
             }
-            string fileName = getDriveNameFileFullName();
+            string fileName = getDriverNameFileFullName();
 
             FileInfo file = new FileInfo(fileName);
             if (!file.Directory.Exists)
@@ -63,9 +63,9 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
             writer.Close();
         }
 
-        private string getDriveName()
+        private string getDriverName()
         {
-            string fileName = getDriveNameFileFullName();
+            string fileName = getDriverNameFileFullName();
             FileInfo file = new FileInfo(fileName);
             if (!file.Directory.Exists)
             {
@@ -91,7 +91,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
 
                     LoggingService.Info("DTL_INIT");
                     int ret = 0;
-                    uint drivers = 0;
+                    uint driverId = 0;
                     ret = DTL32.DTL_INIT(2048);
                     LoggingService.Info("DTL_INIT Result=" + ret);
                     switch (ret)
@@ -99,26 +99,26 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                         case 0:
                         case 39:
                             {
-                                string szDriverName = getDriveName();
+                                string szDriverName = getDriverName();
 
                                 if (String.IsNullOrWhiteSpace(szDriverName))
                                 {
                                     LoggingService.Info("get szDriverName");
                                     uint driverCount = 0;
-                                    DTL32.DtlDriver[] dives = new DTL32.DtlDriver[16];
-                                    IntPtr ptSrc = structToIntPtr<DTL32.DtlDriver>(dives);
+                                    DTL32.DtlDriver[] drvList = new DTL32.DtlDriver[16];
+                                    IntPtr ptSrc = structToIntPtr<DTL32.DtlDriver>(drvList);
 
                                     LoggingService.Info("DTL_DRIVER_LIST");
                                     ret = DTL32.DTL_DRIVER_LIST(ptSrc, ref driverCount, 1000);
                                     LoggingService.Info("DTL_DRIVER_LIST Result=" + ret);
-                                    dives = IntPtrTostruct<DTL32.DtlDriver>(ptSrc, dives);
+                                    drvList = IntPtrTostruct<DTL32.DtlDriver>(ptSrc, drvList);
                                     LoggingService.Info("IntPtrTostruct");
 
                                     //获取到驱动名称
-                                    szDriverName = new string(dives[drivers].szDriverName);
+                                    szDriverName = new string(drvList[driverId].szDriverName);
                                     LoggingService.Info("szDriverName=" + szDriverName);
                                     if (ret == 0 && driverCount > 0)
-                                        saveDriveName(szDriverName);
+                                        saveDriverName(szDriverName);
 
                                     Marshal.FreeHGlobal(ptSrc);
                                     LoggingService.Info("FreeHGlobal");
@@ -130,7 +130,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                                     }
                                 }
 
-                                ret = DTL32.DTL_DRIVER_OPEN(drivers, szDriverName, 5000);
+                                ret = DTL32.DTL_DRIVER_OPEN(driverId, szDriverName, 5000);
                                 LoggingService.Info("DTL_DRIVER_OPEN Result=" + ret);
                                 if (ret == 0 || ret == 47)
                                 {
@@ -169,17 +169,17 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
                     String name = string.Concat("$N", block, ":", start.ToString(), ",", len.ToString(), ",WORD,READ,AB:LOCAL,1,PLC5,0");
                     LoggingService.Info("DTL_C_DEFINE=" + name);
 
-                    uint drivers = 0;
-                    int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
+                    uint id = 0;
+                    int ret = DTL32.DTL_C_DEFINE(ref id, name);
                     LoggingService.Info("DTL_C_DEFINE Result=" + ret);
                     if (ret != 0)
                     {
                         return false;
                     }
 
-                    ret = DTL32.DTL_READ_W(drivers, buffer, ref state, 1000);
+                    ret = DTL32.DTL_READ_W(id, buffer, ref state, 1000);
                     LoggingService.Info("DTL_READ_W Result=" + ret);
-                    DTL32.DTL_UNDEF(drivers);
+                    DTL32.DTL_UNDEF(id);
 
                     if (ret != 0)
                     {
@@ -248,15 +248,15 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Default
 
                     String name = string.Concat("$N", block.ToString(), ":", start.ToString(), ",", buff.Length.ToString(), ",WORD,MODIFY,AB:LOCAL,1,PLC5,0");
 
-                    uint drivers = 0;
-                    int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
+                    uint id = 0;
+                    int ret = DTL32.DTL_C_DEFINE(ref id, name);
                     if (ret != 0)
                     {
                         return false;
                     }
 
-                    ret = DTL32.DTL_WRITE_W(drivers, b, ref state, 1000);
-                    DTL32.DTL_UNDEF(drivers);
+                    ret = DTL32.DTL_WRITE_W(id, b, ref state, 1000);
+                    DTL32.DTL_UNDEF(id);
 
                     if (ret != 0)
                     {

@@ -36,18 +36,18 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
             return lst;
         }
 
-        private string getDriveNameFileFullName()
+        private string getDriverNameFileFullName()
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "AB5000.DriverName.bin");
         }
 
-        private void saveDriveName(string name)
+        private void saveDriverName(string name)
         {
             if (String.IsNullOrWhiteSpace(name))
             {
                 return;
             }
-            string fileName = getDriveNameFileFullName();
+            string fileName = getDriverNameFileFullName();
 
             FileInfo file = new FileInfo(fileName);
             if (!file.Directory.Exists)
@@ -63,9 +63,9 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
             writer.Close();
         }
 
-        private string getDriveName()
+        private string getDriverName()
         {
-            string fileName = getDriveNameFileFullName();
+            string fileName = getDriverNameFileFullName();
             FileInfo file = new FileInfo(fileName);
             if (!file.Directory.Exists)
             {
@@ -131,7 +131,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
 
                     State = false;
                     int ret = 0;
-                    uint drivers = 0;
+                    uint driverId = 0;
                     try
                     {
                         ret = DTL32.DTL_INIT(2048);
@@ -145,21 +145,21 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                         case 0:
                         case 39:
                             {
-                                string szDriverName = getDriveName();
+                                string szDriverName = getDriverName();
                                 if (String.IsNullOrWhiteSpace(szDriverName))
                                 { 
                                     uint driverCount = 0;
-                                    DTL32.DtlDriver[] dives = new DTL32.DtlDriver[16];
-                                    IntPtr ptSrc = structToIntPtr<DTL32.DtlDriver>(dives);
+                                    DTL32.DtlDriver[] drvList = new DTL32.DtlDriver[16];
+                                    IntPtr ptSrc = structToIntPtr<DTL32.DtlDriver>(drvList);
 
                                     ret = DTL32.DTL_DRIVER_LIST(ptSrc, ref driverCount, 1000);
-                                    dives = IntPtrTostruct<DTL32.DtlDriver>(ptSrc, dives);
+                                    drvList = IntPtrTostruct<DTL32.DtlDriver>(ptSrc, drvList);
                                     
 
                                     //获取到驱动名称
-                                    szDriverName = new string(dives[drivers].szDriverName);
+                                    szDriverName = new string(drvList[driverId].szDriverName);
                                     if (ret == 0 && driverCount > 0)
-                                        saveDriveName(szDriverName);
+                                        saveDriverName(szDriverName);
 
                                     Marshal.FreeHGlobal(ptSrc);
 
@@ -170,7 +170,7 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                                     }
                                 }
 
-                                ret = DTL32.DTL_DRIVER_OPEN(drivers, szDriverName, 5000);
+                                ret = DTL32.DTL_DRIVER_OPEN(driverId, szDriverName, 5000);
                                 if (ret == 0 || ret == 47)
                                 {
                                     State = true;
@@ -270,15 +270,15 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
 
                     ushort[] buffer = new ushort[len];
 
-                    uint drivers = 0;
-                    int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
+                    uint id = 0;
+                    int ret = DTL32.DTL_C_DEFINE(ref id, name);
                     if (ret != 0)
                     {
                         return false;
                     }
 
-                    ret = DTL32.DTL_READ_W(drivers, buffer, ref state, 1000);
-                    DTL32.DTL_UNDEF(drivers);
+                    ret = DTL32.DTL_READ_W(id, buffer, ref state, 1000);
+                    DTL32.DTL_UNDEF(id);
 
                     if (ret != 0)
                     {
@@ -382,8 +382,8 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                         String name = string.Concat("$N", block.ToString(), ":", start.ToString(), ",",
                             buff.Length.ToString(), ",WORD,MODIFY,AB:CIP,16.", getIP(), ".1.0,PLC5,0");
 
-                        uint drivers = 0;
-                        int ret = DTL32.DTL_C_DEFINE(ref drivers, name);
+                        uint id = 0;
+                        int ret = DTL32.DTL_C_DEFINE(ref id, name);
                         if (ret != 0)
                         {
                             LoggingService.Error(string.Format("写入AB_PLC异常：block ={0}，Start={1}", block, start));
@@ -391,8 +391,8 @@ namespace Zenrolor.Equip.AllenBradley.AB5000.Net
                             return false;
                         }
 
-                        ret = DTL32.DTL_WRITE_W(drivers, b, ref state, 1000);
-                        DTL32.DTL_UNDEF(drivers);
+                        ret = DTL32.DTL_WRITE_W(id, b, ref state, 1000);
+                        DTL32.DTL_UNDEF(id);
 
                         if (ret != 0)
                         {
